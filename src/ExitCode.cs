@@ -11,5 +11,6 @@ internal enum ExitCode
     PingError = 1,
     NoahError = 2,
     OptionError = 3,
-    InternalError = 4
+    InternalError = 4,
+    OneInstanceOfNoah = 5
 }

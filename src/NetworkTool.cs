@@ -1,6 +1,8 @@
 namespace NoahNetworkTool
 {
     using System;
+    using System.Buffers.Binary;
+    using System.Diagnostics;
     using System.Globalization;
     using System.IO;
     using Himsa.Noah.ClientIF;
@@ -8,6 +10,8 @@ namespace NoahNetworkTool
     using log4net;
     using log4net.Config;
     using System.Reflection;
+    using System.Net;
+    using System.Net.Sockets;
     
     internal partial class MainClass
     {
@@ -217,6 +221,51 @@ namespace NoahNetworkTool
             // path or when that value is Ok.
             return ((Int32)ec);
         }
+
+        /// <summary>
+        /// Loads the log4net configuration that ships next to the executable.
+        /// </summary>
+        private static void LoadConfigFile()
+        {
+            XmlConfigurator.Configure(LogManager.GetRepository(typeof(MainClass).Assembly),
+                new FileInfo(Path.Combine(AppContext.BaseDirectory, "log4net.config")));
+        }
+
+        /// <summary>
+        /// Prints the options and exit codes.
+        /// </summary>
+        private static void Usage()
+        {
+            Console.WriteLine(
+                "Usage: NoahNetworkTool [-q] [-r<n>] [-t server] [-c port] [-option] | -i | -u | -?" + Environment.NewLine +
+                "  -?, -h, /?  show this help" + Environment.NewLine +
+                "  -q          quiet: no messages on the console" + Environment.NewLine +
+                "  -r<n>       reason n for the test, shown with the result" + Environment.NewLine +
+                "  -t server   server to test (default: the client's default server)" + Environment.NewLine +
+                "  -c port     port to connect to (default: the client's default port)" + Environment.NewLine +
+                "  -option     connection test only, no ping" + Environment.NewLine +
+                "  -i, -u      register or unregister this tool with the server");
+        }
+
+        /// <summary>
+        /// Ok when argv[i] has a value after it, else OptionError.
+        /// </summary>
+        private static ExitCode CheckArg(int i, string[] argv, string name, bool quiet)
+        {
+            if (i + 1 < argv.Length) return ExitCode.Ok;
+            string errStr = string.Format("{0}value missing after {1}.", name, argv[i]);
+            if (!quiet) Console.WriteLine(errStr);
+            l.log.ErrorFormat("ErrorString: {0}", errStr);
+            return ExitCode.OptionError;
+        }
+    }
+
+    /// <summary>
+    /// The tool's logger.
+    /// </summary>
+    internal static class l
+    {
+        internal static readonly ILog log = LogManager.GetLogger(typeof(MainClass));
     }
 
 
@@ -240,6 +289,64 @@ namespace NoahNetworkTool
     
     internal class PingHost
     {
+        /// <summary>
+        /// Sends one ICMP echo request to host over a raw IPv4 socket and returns the round-trip
+        /// time in milliseconds, or -1 when no reply came within timeoutMs or none could be sent.
+        /// </summary>
+        public static double Ping(string host, int timeoutMs)
+        {
+            try
+            {
+                IPAddress address = Array.Find(Dns.GetHostAddresses(host),
+                    a => a.AddressFamily == AddressFamily.InterNetwork);
+                if (address == null) return -1;
+                IcmpPacket packet = new IcmpPacket
+                {
+                    Type = 8, Identifier = (ushort)Environment.ProcessId, SequenceNumber = 1, Data = new byte[32]
+                };
+                byte[] request = ToBytes(packet);
+                using Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Icmp);
+                socket.ReceiveTimeout = timeoutMs;
+                byte[] reply = new byte[1024];
+                Stopwatch watch = Stopwatch.StartNew();
+                socket.SendTo(request, new IPEndPoint(address, 0));
+                while (watch.ElapsedMilliseconds < timeoutMs)
+                {
+                    int length = socket.Receive(reply);
+                    // After the IP header; on loopback the own request (type 8) comes first.
+                    int icmp = (reply[0] & 0x0F) * 4;
+                    if (length >= icmp + 8 && reply[icmp] == 0 &&
+                        reply[icmp + 4] == request[4] && reply[icmp + 5] == request[5])
+                        return watch.Elapsed.TotalMilliseconds;
+                }
+            }
+            catch (SocketException ex)
+            {
+                l.log.ErrorFormat("Ping of {0} failed: {1}", host, ex.Message);
+            }
+            return -1;
+        }
+
+        /// <summary>
+        /// The packet in network byte order, its checksum set.
+        /// </summary>
+        private static byte[] ToBytes(IcmpPacket packet)
+        {
+            byte[] bytes = new byte[8 + packet.Data.Length];
+            bytes[0] = packet.Type;
+            bytes[1] = packet.SubCode;
+            BinaryPrimitives.WriteUInt16BigEndian(bytes.AsSpan(4), packet.Identifier);
+            BinaryPrimitives.WriteUInt16BigEndian(bytes.AsSpan(6), packet.SequenceNumber);
+            packet.Data.CopyTo(bytes, 8);
+            // The checksum is the one's complement of the one's complement sum of the 16-bit words.
+            uint sum = 0;
+            for (int i = 0; i < bytes.Length; i += 2)
+                sum += (uint)(bytes[i] << 8 | (i + 1 < bytes.Length ? bytes[i + 1] : 0));
+            while (sum > 0xFFFF) sum = (sum & 0xFFFF) + (sum >> 16);
+            packet.CheckSum = (ushort)~sum;
+            BinaryPrimitives.WriteUInt16BigEndian(bytes.AsSpan(2), packet.CheckSum);
+            return bytes;
+        }
     }
 
     /// <summary>
@@ -258,5 +365,42 @@ namespace NoahNetworkTool
         private string UtilityName = "NoahNetworkTool";
         private NoahAppType UtilityType = NoahAppType.Diagnostics;
         private string UtilityCmdLineArgs = null;
+
+        /// <summary>
+        /// Connects to the client's default server and logs in as UtilityName.
+        /// </summary>
+        public void Connect()
+        {
+            NCConnect = new NoahClientConnect();
+            NoahClient = NCConnect.Connect(null, null);
+            InstanceID = NoahClient.ClientCore.Login(UtilityName);
+        }
+
+        /// <summary>
+        /// Registers this tool, started in exeStartIn, with the server.
+        /// </summary>
+        public void Install(string exeStartIn)
+        {
+            _companyName ??= typeof(RegisterApp).Assembly.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company;
+            NoahClient.RegisterApp(UtilityName, UtilityType, exeStartIn, UtilityCmdLineArgs, _companyName);
+            l.log.InfoFormat("Registered {0} in {1}", UtilityName, exeStartIn);
+        }
+
+        /// <summary>
+        /// Removes the registration of this tool from the server.
+        /// </summary>
+        public void Uninstall()
+        {
+            NoahClient.UnregisterApp(UtilityName);
+            l.log.InfoFormat("Unregistered {0}", UtilityName);
+        }
+
+        /// <summary>
+        /// Closes the connection; does nothing when Connect never ran.
+        /// </summary>
+        public void Disconnect()
+        {
+            if (NCConnect != null) NCConnect.Disconnect();
+        }
     }
 }
