@@ -232,7 +232,7 @@ namespace NoahNetworkTool
         }
 
         /// <summary>
-        /// Prints the options and exit codes.
+        /// Prints the options.
         /// </summary>
         private static void Usage()
         {
