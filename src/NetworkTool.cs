@@ -47,9 +47,9 @@ namespace NoahNetworkTool
             l.log.DebugFormat("Start: {0}", System.Environment.CommandLine);
 
 
-            // Replaced by the session-independent mutex below; the close paths null-check it
-            // because it may end up null.
-            System.Threading.Mutex mutex = new System.Threading.Mutex();
+            // Set to the session-independent mutex below; the close paths null-check it
+            // because it may stay null.
+            System.Threading.Mutex mutex = null;
 
             try
             {
@@ -100,11 +100,11 @@ namespace NoahNetworkTool
                     installOption = argv[i].ToLower(CultureInfo.InvariantCulture);
                     exeStartIn = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 }//with option -r you can define the NetPerfReason
-                else if (argv[i].StartsWith("-r"))
+                else if (argv[i].StartsWith("-r") && int.TryParse(argv[i].Substring("-r".Length), out int reason))
                 {
                     // The digits follow "-r" directly, as in "-r3" giving reason 3; a missing or
-                    // non-numeric suffix makes Convert throw.
-                    nr = (Common.NetPerfReason) Convert.ToInt32(argv[i].Substring("-r".Length));   
+                    // non-numeric suffix is an invalid argument below.
+                    nr = (Common.NetPerfReason) reason;   
                 }   
                 else
                 {
@@ -120,8 +120,9 @@ namespace NoahNetworkTool
                             // so argv[++i] is not read past the end.
                             ec = CheckArg(i, argv, "Server Connect test ", Quiet);
                             // The pre-increment consumes the value, so the loop does not parse it
-                            // as an option.
-                            if (ec == ExitCode.Ok) port = Convert.ToInt32(argv[++i]);
+                            // as an option; a value that is not a number is an invalid argument.
+                            if (ec == ExitCode.Ok && int.TryParse(argv[++i], out int p)) port = p;
+                            else if (ec == ExitCode.Ok) goto default;
                             break;
                         case "-t":
                             ec = CheckArg(i, argv, "Server ", Quiet);
