@@ -81,7 +81,7 @@ namespace NoahNetworkTool
         private void Report(string msg, bool error)
         {
             if (!Quiet) Console.WriteLine(msg);
-            if (error) l.log.Error(msg); else l.log.Info(msg);
+            if (error) Logger.log.Error(msg); else Logger.log.Info(msg);
         }
     }
 }

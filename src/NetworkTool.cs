@@ -42,9 +42,9 @@ namespace NoahNetworkTool
 
             HIMSA.Noah.CommonUtil.Text.SetLanguage(CultureInfo.CurrentCulture.LCID);
             LoadConfigFile();
-            l.log.Info("Starting up ");
-            l.log.Debug("Application Basepath: ");
-            l.log.DebugFormat("Start: {0}", System.Environment.CommandLine);
+            Logger.log.Info("Starting up ");
+            Logger.log.Debug("Application Basepath: ");
+            Logger.log.DebugFormat("Start: {0}", System.Environment.CommandLine);
 
 
             // Set to the session-independent mutex below; the close paths null-check it
@@ -58,7 +58,7 @@ namespace NoahNetworkTool
                 mutex = Common.MutexSessionIndepend(false, "NoahNetworkTool", ref instanceNew);
                 if (!instanceNew)
                 {
-                    l.log.Info("Exiting - more than 1 instance - Network tool requires single instance.");
+                    Logger.log.Info("Exiting - more than 1 instance - Network tool requires single instance.");
                     // Closing only releases this process's handle; the running copy keeps its
                     // mutex.
                     if (mutex != null) mutex.Close();
@@ -70,7 +70,7 @@ namespace NoahNetworkTool
             {
                 if (mutex != null) mutex.Close();
                 mutex = null;
-                l.log.Debug("General Error : = " + ex_m.Message);
+                Logger.log.Debug("General Error : = " + ex_m.Message);
                 // Any failure while creating the mutex is reported with the same exit code as a
                 // second running copy.
                 return ((Int32)ExitCode.OneInstanceOfNoah);
@@ -137,7 +137,7 @@ namespace NoahNetworkTool
                             string errStr = string.Format(
                                 "Invalid argument at {0} using defaults.", argv[i]);
                             if (!Quiet) Console.WriteLine(errStr);
-                            l.log.ErrorFormat("ErrorString: {0}", errStr);
+                            Logger.log.ErrorFormat("ErrorString: {0}", errStr);
                             ec = ExitCode.OptionError;
                             break;
                     } //end of switch
@@ -172,7 +172,7 @@ namespace NoahNetworkTool
                         {
                             // Install and uninstall failures are only logged; the exit code stays
                             // Ok.
-                            l.log.ErrorFormat("An Error occured : " + ex.Message);
+                            Logger.log.ErrorFormat("An Error occured : " + ex.Message);
                         }
                         finally
                         {
@@ -207,12 +207,12 @@ namespace NoahNetworkTool
             {
                 if (mutex != null) mutex.Close();
                 mutex = null;
-                l.log.Info("Shutting down ");
+                Logger.log.Info("Shutting down ");
 
             }
             catch (Exception ex_terminate)
             {
-                l.log.Error("General Error while terminating: of .NET application." + Environment.NewLine + ex_terminate.Message);
+                Logger.log.Error("General Error while terminating: of .NET application." + Environment.NewLine + ex_terminate.Message);
 
                 // A failure while closing is reported with the single-instance code, replacing the
                 // test result.
@@ -256,7 +256,7 @@ namespace NoahNetworkTool
             if (i + 1 < argv.Length) return ExitCode.Ok;
             string errStr = string.Format("{0}value missing after {1}.", name, argv[i]);
             if (!quiet) Console.WriteLine(errStr);
-            l.log.ErrorFormat("ErrorString: {0}", errStr);
+            Logger.log.ErrorFormat("ErrorString: {0}", errStr);
             return ExitCode.OptionError;
         }
     }
@@ -264,7 +264,7 @@ namespace NoahNetworkTool
     /// <summary>
     /// The tool's logger.
     /// </summary>
-    internal static class l
+    internal static class Logger
     {
         internal static readonly ILog log = LogManager.GetLogger(typeof(MainClass));
     }
@@ -323,7 +323,7 @@ namespace NoahNetworkTool
             }
             catch (SocketException ex)
             {
-                l.log.ErrorFormat("Ping of {0} failed: {1}", host, ex.Message);
+                Logger.log.ErrorFormat("Ping of {0} failed: {1}", host, ex.Message);
             }
             return -1;
         }
@@ -384,7 +384,7 @@ namespace NoahNetworkTool
         {
             _companyName ??= typeof(RegisterApp).Assembly.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company;
             NoahClient.RegisterApp(UtilityName, UtilityType, exeStartIn, UtilityCmdLineArgs, _companyName);
-            l.log.InfoFormat("Registered {0} in {1}", UtilityName, exeStartIn);
+            Logger.log.InfoFormat("Registered {0} in {1}", UtilityName, exeStartIn);
         }
 
         /// <summary>
@@ -393,7 +393,7 @@ namespace NoahNetworkTool
         public void Uninstall()
         {
             NoahClient.UnregisterApp(UtilityName);
-            l.log.InfoFormat("Unregistered {0}", UtilityName);
+            Logger.log.InfoFormat("Unregistered {0}", UtilityName);
         }
 
         /// <summary>
