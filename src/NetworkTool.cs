@@ -84,7 +84,7 @@ namespace NoahNetworkTool
             //single string to hold the requested install (-i) or uninstall (-u) option
             string installOption = null;
 
-            bool useThisBrand = true;
+            bool runTest = true;
             Common.NetPerfReason? nr = null;
 
             // Parsing stops at the first option that sets an error code, so later arguments are
@@ -96,7 +96,7 @@ namespace NoahNetworkTool
                     argv[i].ToLower(CultureInfo.InvariantCulture) == "-u")
                 {
                     // Turns off the test branch; the last of -i or -u on the line wins.
-                    useThisBrand = false;
+                    runTest = false;
                     installOption = argv[i].ToLower(CultureInfo.InvariantCulture);
                     exeStartIn = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 }//with option -r you can define the NetPerfReason
@@ -149,7 +149,7 @@ namespace NoahNetworkTool
             if (ec == ExitCode.Ok)
             {
                 //install or uninstall was requested
-                if (!useThisBrand)
+                if (!runTest)
                 {
                     //if the option is either -i or -u
                     if (installOption == "-i" || installOption == "-u")
