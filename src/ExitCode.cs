@@ -1,5 +1,3 @@
-using System.CodeDom.Compiler;
-
 namespace NoahNetworkTool;
 
 /// <summary>
